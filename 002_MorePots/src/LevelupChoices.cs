@@ -38,7 +38,7 @@ namespace MorePots
                 "Silver price of each More Choices level, comma separated. The count sets the max level.");
             Shop = new CustomShopItem(103, "More Choices", progress.Bind("Progress", "MoreChoicesLevel", 0,
                 "Levels of the More Choices shop upgrade bought. Managed by the mod."),
-                () => CustomShopItem.ParsePrices(prices.Value), Description);
+                () => CustomShopItem.ParsePrices(prices.Value), Description, null);
         }
 
         private static string Description()
@@ -122,7 +122,7 @@ namespace MorePots
             for (var i = buttons.Length; i < needed; i++)
             {
                 var clone = UiClone.Clone(template.gameObject, template.transform.parent,
-                    $"Mod_UpgradeButton{i}").GetComponent<UpgradeButton>();
+                    $"Mod_UpgradeButton{i}", true).GetComponent<UpgradeButton>();
                 clone.upgradePicker = picker;
                 grown[i] = clone;
             }

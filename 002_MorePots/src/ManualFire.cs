@@ -21,6 +21,7 @@ internal static class ManualFire
     internal static ConfigEntry<KeyCode> PadButton = null!;
     internal static ConfigEntry<string> PadButtonNames = null!;
     internal static ConfigEntry<bool> FireButtonDoesNotJump = null!;
+    internal static ConfigEntry<bool> UseGamepadLayout = null!;
     internal static ConfigEntry<bool> LogButtons = null!;
     internal static ConfigEntry<string> JumpButtonNames = null!;
     internal static ConfigEntry<string> KeyboardJumpKeys = null!;
@@ -67,6 +68,8 @@ internal static class ManualFire
             "Log each controller button name as it's pressed (to find a button's name).");
         FireButtonDoesNotJump = config.Bind("ManualFire", "OnlyJumpButtonsJump", true,
             "On a controller, only the buttons in OtherJumpButtonNames (A) jump; R1 and any other button bound to jump don't. The keyboard keys in KeyboardJumpKeys still jump.");
+        UseGamepadLayout = config.Bind("ManualFire", "UseGamepadLayout", true,
+            "Read A, R1 and the d-pad through the controller system's standard gamepad layout, the same on any pad that has it (false = by button name only).");
         JumpButtonNames = config.Bind("ManualFire", "OtherJumpButtonNames", "Button 0",
             "The controller buttons that jump (Button 0 = A).");
         KeyboardJumpKeys = config.Bind("ManualFire", "KeyboardJumpKeys", "Space",

@@ -302,6 +302,28 @@ namespace MorePots
         private static bool pulsing;
         private static bool loggedPulse;
 
+        /// <summary>
+        /// Starts the grow-and-shrink on the character for a fire action in which a weapon attacked. It
+        /// lasts WeaponGrowSeconds, but never longer than the time between fire actions.
+        /// </summary>
+        internal static void Pulse()
+        {
+            var player = Assets.Scripts.Actors.Player.MyPlayer.Instance;
+            if (GrowScale.Value == 1f || player == null) return;
+            // A pulse still running is ended first, so the rest scale read below is not a grown one.
+            EndPulse();
+            pulseTarget = player.transform;
+            pulseBase = pulseTarget.localScale;
+            pulseStart = Time.time;
+            pulseDuration = Math.Min(GrowSeconds.Value, ManualFire.Interval);
+            pulsing = true;
+            if (!loggedPulse)
+            {
+                loggedPulse = true;
+                Plugin.Log.LogInfo($"Passive fx: grow pulse to {GrowScale.Value:0.##}x over {pulseDuration:0.##}s.");
+            }
+        }
+
         /// <summary>Advances the running grow-and-shrink: up to GrowScale and back along a sine.</summary>
         internal static void TickPulse()
         {

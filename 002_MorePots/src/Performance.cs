@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts.Inventory__Items__Pickups.Interactables;
 using Assets.Scripts.Managers;
+using Assets.Scripts.Utility;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Assets.Scripts.Game.MapGeneration;
 using Assets.Scripts.Inventory__Items__Pickups.Interactables;
 using HarmonyLib;

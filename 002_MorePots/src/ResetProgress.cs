@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Reflection;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
@@ -52,9 +54,9 @@ internal static class ResetProgress
         // Mod configs (.cfg).
         var cfgDir = Path.Combine(dir, "config");
         Directory.CreateDirectory(cfgDir);
-        // Only config files matching this pattern are copied. Other config files are not part of
-        // the backup.
-        foreach (var cfg in Directory.GetFiles(BepInEx.Paths.ConfigPath, "com.megabonkmods.*.cfg"))
+        // Both plug-ins' files share the Plugin.Guid prefix, so this copies their settings and the
+        // MorePots progress file with the upgrade levels. Other config files are not part of the backup.
+        foreach (var cfg in Directory.GetFiles(BepInEx.Paths.ConfigPath, "com.rennetia.*.cfg"))
             File.Copy(cfg, Path.Combine(cfgDir, Path.GetFileName(cfg)), true);
 
         File.WriteAllText(Path.Combine(dir, "RESTORE.txt"),
