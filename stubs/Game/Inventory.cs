@@ -99,9 +99,13 @@ namespace Assets.Scripts.Inventory__Items__Pickups
             return cap < 0 ? 0 : cap;
         }
 
+        /// <summary>When its native block names the tome getter's code (a build that folded the two), runs that code.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int GetNumMaxWeaponSlots()
         {
+            if (System.Runtime.InteropServices.Marshal.ReadIntPtr(NativeMethodInfoPtr_GetNumMaxWeaponSlots_Public_Static_Int32_0)
+                == System.Runtime.InteropServices.Marshal.ReadIntPtr(NativeMethodInfoPtr_GetNumMaxTomeSlots_Public_Static_Int32_0))
+                return GetNumMaxTomeSlots();
             int cap = maxWeaponSlots;
             return cap < 0 ? 0 : cap;
         }
