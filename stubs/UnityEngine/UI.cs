@@ -176,10 +176,32 @@ namespace UnityEngine.UI
         public void StopMovement() => velocity = Vector2.zero;
     }
 
-    /// <summary>Stand-in: nothing is laid out; the rects keep the places they are given.</summary>
+    /// <summary>Stacks its active children down from its top edge, each at its own height, spacing apart.</summary>
+    public class VerticalLayoutGroup : UIBehaviour
+    {
+        public float spacing { get; set; }
+    }
+
+    /// <summary>Stand-in: only a VerticalLayoutGroup is laid out (at once), sized by its vertical ContentSizeFitter; other rects keep the places they are given.</summary>
     public static class LayoutRebuilder
     {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            VerticalLayoutGroup group = layoutRoot.gameObject.GetComponent<VerticalLayoutGroup>();
+            if (group == null || !group.enabled) return;
+            float y = 0f;
+            for (int i = 0; i < layoutRoot.childCount; i++)
+            {
+                if (layoutRoot.GetChild(i) is not RectTransform child || !child.gameObject.activeSelf) continue;
+                child.anchorMin = child.anchorMax = new Vector2(0.5f, 1f);
+                float height = child.rect.height;
+                child.anchoredPosition = new Vector2(child.anchoredPosition.x, -y - height * (1f - child.pivot.y));
+                y += height + group.spacing;
+            }
+            ContentSizeFitter fitter = layoutRoot.gameObject.GetComponent<ContentSizeFitter>();
+            if (fitter != null && fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize)
+                layoutRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Math.Max(0f, y - group.spacing));
+        }
         public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }
