@@ -79,6 +79,7 @@ public class ShopTests
         Assert.Equal(count, dm.unsortedShopItems.Count);
         Assert.Same(CustomShopItem.All[0].Data, dm.shopItems[(EShopItem)100]);
 
+        // WithPots for its removal of the objects the fresh data creates.
         WithPots(PotPrices.Value, Pots.Level.Value, Save.silver, () =>
         {
             DataManager.LeaveOut.Add(EShopItem.Silver);
