@@ -188,6 +188,7 @@ public class ShopTests
     [Fact]
     public void FooterShowsCustomTitleAndLevelLinesAndKeepsTheGameText()
     {
+        TestHost.Start();
         float multiplier = MorePots.MorePots.MultiplierPerLevel.Value;
         WithPots("100,200,300", 2, Save.silver, () =>
         {
