@@ -439,10 +439,11 @@ public class ManualFireTests
             Transform player = MyPlayer.Instance.transform;
             player.position = new Vector3(3f, 0f, 4f);
 
-            Frame(0.5f, () => Input.Press(KeyCode.Mouse0));
+            // Sword alone: the portal sound, the jump sound and the weapon fx; the dust is for passive weapons.
+            Frame(0.5f, () => { Input.Press(KeyCode.Alpha1); Input.Press(KeyCode.Mouse0); });
             Assert.Equal(new[] { passing, jumped }, AudioManager.Instance.played);
-            GameObject dust = Find("JumpDust(Clone)"), zap = Find("ZapFx(Clone)");
-            Assert.Equal((new Vector3(3f, 0f, 4f), null), (dust.transform.position, dust.transform.parent));
+            Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<GameObject>(), g => g.name == "JumpDust(Clone)");
+            GameObject zap = Find("ZapFx(Clone)");
             Assert.Equal((player, Vector3.up, true), (zap.transform.parent, zap.transform.localPosition, zap.activeSelf));
             Transform spark = zap.transform.GetChild(0);
             Assert.Equal(Vector3.one * 0.5f, spark.localScale);   // WeaponFxSize
@@ -459,9 +460,12 @@ public class ManualFireTests
             Frame(1.3f, () => Input.Release(KeyCode.Mouse0));
             Assert.True(zap == null);   // WeaponFxSeconds
 
-            // Held with Auto Fire and Aura among the chosen weapons, the lamp's loop plays until release.
+            // Aura held with Auto Fire: the portal sound and the dust at the player, and the lamp's loop until release.
             ManualFire.AutoFire.Level.Value = 1;
-            Frame(0.5f, () => Input.Press(KeyCode.Mouse0));
+            Frame(0.5f, () => { Input.Press(KeyCode.Alpha2); Input.Press(KeyCode.Mouse0); });
+            Assert.Equal(new[] { passing, jumped, passing }, AudioManager.Instance.played);
+            GameObject dust = Find("JumpDust(Clone)");
+            Assert.Equal((new Vector3(3f, 0f, 4f), null), (dust.transform.position, dust.transform.parent));
             AudioSource hum = Find("Mod_PassiveHum").GetComponent<AudioSource>();
             Assert.Equal((true, "LampLoop", true), (hum.isPlaying, hum.clip.name, hum.loop));
             Frame(0.2f);
@@ -501,9 +505,9 @@ public class ManualFireTests
             Tinted(true);
 
             ManualFire.AutoFire.Level.Value = 1;
+            W(EWeapon.Aura).cooldown = 0.1f;   // a window of 0.15 s, shorter than the 0.5 s between actions
             Frame(0.5f, () => Input.Press(KeyCode.Mouse0));
             Frame(0.2f);
-            Frame(0.2f);   // held past the window
             Tinted(false);
             Frame(1f, () => Input.Release(KeyCode.Mouse0));
             Tinted(true);

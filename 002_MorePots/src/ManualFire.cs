@@ -302,10 +302,10 @@ internal static class ManualFire
         {
             nextActionAt = now + Interval;
             (bool any, bool firedWeapon) = FireAction(inventory);
-            // Only a fresh press that opened a full-damage window counts as
-            // an activation.
-            if (ready && any)
-                PassiveFx.Activated(true);
+            // Each fresh press plays the activation sound; the dust comes only
+            // when it opened a full-damage window.
+            if (ready)
+                PassiveFx.Activated(any);
             // Sound and flash only when a weapon actually attacked.
             if (firedWeapon)
             {
