@@ -47,6 +47,14 @@ public class ManualFireTests
         try
         {
             Input.Reset();
+            // Every manual fire and weapon swap setting at its default, and no upgrade owned.
+            foreach (ConfigEntryBase e in ManualFire.Enabled.ConfigFile.Entries.Where(e => e.Section is "ManualFire" or "WeaponSwap"))
+            {
+                var value = e.GetType().GetProperty("Value");
+                object old = e.BoxedValue;
+                value.SetValue(e, e.GetType().GetProperty("DefaultValue").GetValue(e));
+                undo.Add(() => value.SetValue(e, old));
+            }
             foreach (CustomShopItem item in new[] { ManualFire.AutoFire, ManualFire.StaminaUp, ManualFire.Efficiency, ManualFire.FireRate, ManualFire.Recharge })
                 Set(item.Level, 0);
             MyPlayer.Instance = Make("Player").AddComponent<MyPlayer>();
