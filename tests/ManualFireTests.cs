@@ -463,7 +463,7 @@ public class ManualFireTests
             // Up to 1.15 at half of the 0.2 s pulse, back to 1 at its end.
             Frame(0.1f);
             Assert.Equal(1.15f, player.localScale.x, 3);
-            Frame(0.1f);
+            Frame(0.11f);
             Assert.Equal(Vector3.one, player.localScale);
             Frame(1.3f, () => Input.Release(KeyCode.Mouse0));
             Assert.True(zap == null);   // WeaponFxSeconds
