@@ -135,7 +135,6 @@ namespace Assets.Scripts.Inventory__Items__Pickups.Weapons
     {
         /// <summary>Attacks made by each weapon through WeaponAttack.</summary>
         public static readonly Dictionary<WeaponBase, int> attacks = new();
-        public static int totalAttacks;
 
         public static IntPtr NativeMethodInfoPtr_WeaponAttack_Public_Static_Void_WeaponBase_0 = GameNativeMethods.For(typeof(WeaponUtility), nameof(WeaponAttack));
 
@@ -146,7 +145,6 @@ namespace Assets.Scripts.Inventory__Items__Pickups.Weapons
             if (weapon == null) return;
             attacks.TryGetValue(weapon, out int count);
             attacks[weapon] = count + 1;
-            totalAttacks++;
         }
 
         /// <summary>A hit of the weapon's projectile: the weapon's damage times the multiplier.</summary>

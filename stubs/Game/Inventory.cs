@@ -170,7 +170,6 @@ public class InventoryHud : MonoBehaviour
     public int maxWeaponSlots;
     public int availableTomeSlots;
     public int availableWeaponSlots;
-    public int refreshes;
 
     public static IntPtr NativeMethodInfoPtr_Refresh_Public_Void_0 = GameNativeMethods.For(typeof(InventoryHud), nameof(Refresh));
 
@@ -178,7 +177,6 @@ public class InventoryHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Refresh()
     {
-        refreshes++;
         maxTomeSlots = InventoryUtility.GetNumMaxTomeSlots();
         maxWeaponSlots = InventoryUtility.GetNumMaxWeaponSlots();
         if (MyPlayer.Instance == null) return;
@@ -194,7 +192,6 @@ public class UpgradeInventoryUI : MonoBehaviour
     public int maxWeaponSlots;
     public int availableTomeSlots;
     public int availableWeaponSlots;
-    public int refreshes;
 
     public static IntPtr NativeMethodInfoPtr_Refresh_Public_Void_0 = GameNativeMethods.For(typeof(UpgradeInventoryUI), nameof(Refresh));
 
@@ -202,7 +199,6 @@ public class UpgradeInventoryUI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Refresh()
     {
-        refreshes++;
         maxTomeSlots = InventoryUtility.GetNumMaxTomeSlots();
         maxWeaponSlots = InventoryUtility.GetNumMaxWeaponSlots();
         if (MyPlayer.Instance == null) return;

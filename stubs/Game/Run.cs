@@ -90,13 +90,6 @@ public class RandomObjectPlacer : MonoBehaviour
     public static IntPtr NativeMethodInfoPtr_RandomObjectSpawner_Public_Void_RandomMapObject_Single_0 =
         GameNativeMethods.For(typeof(RandomObjectPlacer), nameof(RandomObjectSpawner));
 
-    /// <summary>The map's spawn: every spawner in randomObjects, at the stage's multiplier.</summary>
-    public void SpawnAll(float amountMultiplier)
-    {
-        if (randomObjects == null) return;
-        foreach (RandomMapObject randomObject in randomObjects) RandomObjectSpawner(randomObject, amountMultiplier);
-    }
-
     /// <summary>Places GetAmount() × amountMultiplier copies of the spawner's prefabs (in turn), at most maxAmount when above 0.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RandomObjectSpawner(RandomMapObject randomObject, float amountMultiplier)

@@ -116,7 +116,6 @@ public class SaveManager
     public ProgressionSaveFile progression = new();
     public ConfigSaveFile config = new();
     public int progressionSaves;
-    public int configSaves;
 
     public void SaveProgression()
     {
@@ -133,7 +132,6 @@ public class SaveManager
 
     public void SaveConfig()
     {
-        configSaves++;
         Write("config.json", new Dictionary<string, object>
         {
             ["cfGameSettings"] = config.cfGameSettings?.values,

@@ -67,12 +67,10 @@ public class TextSizer : MonoBehaviour
 /// <summary>Keeps a button's label on as many lines as its width needs.</summary>
 public class ButtonTextWrapper : MonoBehaviour
 {
-    public int refreshes;
     public string text;
 
     public void Refresh()
     {
-        refreshes++;
         text = GetComponentInChildren<TextMeshProUGUI>(true)?.text;
     }
 }
@@ -217,7 +215,7 @@ public class MainMenu : MonoBehaviour
     }
 }
 
-/// <summary>The game's pop-up windows. A prompt waits until Confirm (runs onConfirm) or Cancel.</summary>
+/// <summary>The game's pop-up windows. A prompt waits until Confirm runs onConfirm.</summary>
 public class DynamicWindows : MonoBehaviour
 {
     public string header;
@@ -241,5 +239,4 @@ public class DynamicWindows : MonoBehaviour
         action?.Invoke();
     }
 
-    public void Cancel() => onConfirm = null;
 }

@@ -107,7 +107,6 @@ namespace Rewired
         public Controller.Button source;
         public bool value => source != null && source.value;
         public bool justPressed => source != null && source.value && !source.valuePrev;
-        public bool justReleased => source != null && !source.value && source.valuePrev;
     }
 
     /// <summary>The standard gamepad layout.</summary>

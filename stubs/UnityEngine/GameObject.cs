@@ -146,8 +146,6 @@ namespace UnityEngine
             set => gameObject.name = value;
         }
 
-        public string tag { get; set; } = "Untagged";
-
         internal object MemberwiseCloneComponent() => MemberwiseClone();
 
         internal void MarkDestroyed() => base.OnDestroyed();
@@ -172,7 +170,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -187,7 +184,6 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
 
         public Transform parent
         {
@@ -241,8 +237,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 

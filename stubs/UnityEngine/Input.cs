@@ -11,7 +11,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup { get; set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; set; }
 
         /// <summary>Stand-in only: one frame of dt seconds passes (the clocks move, input edges clear, due delayed Destroys run).</summary>
@@ -19,7 +18,7 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             time += deltaTime;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
@@ -37,8 +36,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => down.Count > 0;
 
         /// <summary>Stand-in only: the key goes down this frame and stays held.</summary>
         public static void Press(KeyCode key)

@@ -19,7 +19,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private readonly Color[] pixels;
-        public int applyCount { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
 
@@ -31,13 +30,7 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void Apply() => applyCount++;
-    }
-
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; set; }
+        public void Apply() { }
     }
 
     public class Font : Object
@@ -91,7 +84,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
         public bool HasColor(int nameID) => colors.ContainsKey(nameID);
-        public bool isEmpty => colors.Count == 0;
         public void Clear() => colors.Clear();
     }
 
@@ -176,7 +168,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip oneShot) { }
     }
 }
 

@@ -52,7 +52,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke()
         {
             foreach (UnityAction call in listeners.ToArray()) call.Invoke();
@@ -83,10 +82,7 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : MaskableGraphic { }
 
     public class RawImage : MaskableGraphic
     {
@@ -130,7 +126,6 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
@@ -147,8 +142,6 @@ namespace UnityEngine.UI
         public Mode mode { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
     }
 
     public class Selectable : UIBehaviour
@@ -172,8 +165,8 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
-        public Vector2 velocity { get; set; }
-        public void StopMovement() => velocity = Vector2.zero;
+        /// <summary>Nothing moves on its own here, so there is no motion to stop.</summary>
+        public void StopMovement() { }
     }
 
     /// <summary>Stacks its active children down from its top edge, each at its own height, spacing apart.</summary>
