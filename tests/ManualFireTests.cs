@@ -358,6 +358,15 @@ public class ManualFireTests
             Assert.Equal(0.7f, panel.GetComponent<CanvasGroup>().alpha, 3);
             Frame(0.4f);
             Assert.False(panel.gameObject.activeInHierarchy);
+
+            // A pad whose layout d-pad sits on buttons named in neither list: right is next, left previous.
+            var layout = (GamepadTemplate)pad.templates[0];
+            layout.Map(pad, GamepadTemplate.elementId_dPadRight, 12, "D-Pad Right");
+            layout.Map(pad, GamepadTemplate.elementId_dPadLeft, 10, "D-Pad Left");
+            Pad(12);   // Bow → Aura
+            Assert.Equal((true, "Aura", 5), (panel.gameObject.activeInHierarchy, panel.Find("Name").GetComponent<Text>().text, Cracks()));
+            Pad(10);   // Aura → Bow
+            Assert.Equal(("Bow", 6), (panel.Find("Name").GetComponent<Text>().text, Cracks()));
         }, EWeapon.Sword, EWeapon.Bow, EWeapon.Aura);
     }
 
