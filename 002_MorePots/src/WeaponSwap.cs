@@ -99,11 +99,13 @@ static class WeaponSwap
         int newSve = int.MinValue;
 
         // Next wins over Previous, and both win over the number keys.
-        if (PadFire.AnyPressed(NextButtons.Value) || PadLayout.DRight.pressed)
+        bool next = PadFire.AnyPressed(NextButtons.Value) || PadLayout.DRight.pressed;
+        bool previous = PadFire.AnyPressed(PreviousButtons.Value) || PadLayout.DLeft.pressed;
+        if (next)
         {
             newSve = Step(selected, +1, choices.Count);
         }
-        else if (PadFire.AnyPressed(PreviousButtons.Value) || PadLayout.DLeft.pressed)
+        else if (previous)
         {
             newSve = Step(selected, -1, choices.Count);
         }
@@ -133,8 +135,8 @@ static class WeaponSwap
             int toSve = newSve < 0 ? choices.Count : newSve;
             // Pad presses use the button's direction even across the wrap: Next from All (3) to
             // weapon 0 is +1, not the -3 the difference would give.
-            int dir = PadFire.AnyPressed(NextButtons.Value) || PadLayout.DRight.pressed ? +1
-                    : PadFire.AnyPressed(PreviousButtons.Value) || PadLayout.DLeft.pressed ? -1
+            int dir = next ? +1
+                    : previous ? -1
                     : System.Math.Sign(toSve - fromSve);
             bool changed = newSve != selected;
             selected = newSve;
