@@ -34,31 +34,22 @@ public class MyInputManager
 
     /// <summary>True while a key bound to the action is held.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButton(string action)
-    {
-        if (action == null || !bindings.TryGetValue(action, out List<KeyCode> keys)) return false;
-        foreach (KeyCode key in keys)
-            if (Input.GetKey(key)) return true;
-        return false;
-    }
+    public static bool GetButton(string action) => AnyBound(action, Input.GetKey);
 
     /// <summary>True on the frame a key bound to the action goes down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonDown(string action)
-    {
-        if (action == null || !bindings.TryGetValue(action, out List<KeyCode> keys)) return false;
-        foreach (KeyCode key in keys)
-            if (Input.GetKeyDown(key)) return true;
-        return false;
-    }
+    public static bool GetButtonDown(string action) => AnyBound(action, Input.GetKeyDown);
 
     /// <summary>True on the frame a key bound to the action comes up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonUp(string action)
+    public static bool GetButtonUp(string action) => AnyBound(action, Input.GetKeyUp);
+
+    /// <summary>Stand-in only: true when a key bound to the action passes the test.</summary>
+    private static bool AnyBound(string action, Func<KeyCode, bool> test)
     {
         if (action == null || !bindings.TryGetValue(action, out List<KeyCode> keys)) return false;
         foreach (KeyCode key in keys)
-            if (Input.GetKeyUp(key)) return true;
+            if (test(key)) return true;
         return false;
     }
 }

@@ -163,19 +163,16 @@ namespace Assets.Scripts.Inventory__Items__Pickups
     }
 }
 
-/// <summary>The in-run inventory bar: shows the tome and weapon slots.</summary>
-public class InventoryHud : MonoBehaviour
+/// <summary>Stand-in only: what both slot views show, the tome and weapon caps and free slots.</summary>
+public abstract class SlotsView : MonoBehaviour
 {
     public int maxTomeSlots;
     public int maxWeaponSlots;
     public int availableTomeSlots;
     public int availableWeaponSlots;
 
-    public static IntPtr NativeMethodInfoPtr_Refresh_Public_Void_0 = GameNativeMethods.For(typeof(InventoryHud), nameof(Refresh));
-
     /// <summary>Reads both caps, and the free slots when there is a player.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Refresh()
+    protected void ReadSlots()
     {
         maxTomeSlots = InventoryUtility.GetNumMaxTomeSlots();
         maxWeaponSlots = InventoryUtility.GetNumMaxWeaponSlots();
@@ -185,24 +182,20 @@ public class InventoryHud : MonoBehaviour
     }
 }
 
-/// <summary>The level-up screen's inventory panel: shows the tome and weapon slots.</summary>
-public class UpgradeInventoryUI : MonoBehaviour
+/// <summary>The in-run inventory bar: shows the tome and weapon slots.</summary>
+public class InventoryHud : SlotsView
 {
-    public int maxTomeSlots;
-    public int maxWeaponSlots;
-    public int availableTomeSlots;
-    public int availableWeaponSlots;
+    public static IntPtr NativeMethodInfoPtr_Refresh_Public_Void_0 = GameNativeMethods.For(typeof(InventoryHud), nameof(Refresh));
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Refresh() => ReadSlots();
+}
+
+/// <summary>The level-up screen's inventory panel: shows the tome and weapon slots.</summary>
+public class UpgradeInventoryUI : SlotsView
+{
     public static IntPtr NativeMethodInfoPtr_Refresh_Public_Void_0 = GameNativeMethods.For(typeof(UpgradeInventoryUI), nameof(Refresh));
 
-    /// <summary>Reads both caps, and the free slots when there is a player.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Refresh()
-    {
-        maxTomeSlots = InventoryUtility.GetNumMaxTomeSlots();
-        maxWeaponSlots = InventoryUtility.GetNumMaxWeaponSlots();
-        if (MyPlayer.Instance == null) return;
-        availableTomeSlots = InventoryUtility.GetNumAvailableTomeSlots();
-        availableWeaponSlots = InventoryUtility.GetNumAvailableWeaponSlots();
-    }
+    public void Refresh() => ReadSlots();
 }

@@ -23,23 +23,18 @@ namespace Assets.Scripts.UI._Menus___UI.MainMenu.Shop
         public static IntPtr NativeMethodInfoPtr_Refund_Public_Void_0 = GameNativeMethods.For(typeof(ShopWindow), nameof(Refund));
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Buy()
-        {
-            ShopItemData data = currentContainer?.data;
-            SaveManager save = SaveManager.Instance;
-            if (data == null || save?.progression == null) return;
-            if (!save.progression.PurchaseShopItem(data)) return;
-            save.SaveProgression();
-            if (footer != null) footer.Set(currentContainer);
-        }
+        public void Buy() => Change((progression, data) => progression.PurchaseShopItem(data));
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Refund()
+        public void Refund() => Change((progression, data) => progression.RefundShopItem(data));
+
+        /// <summary>Stand-in only: applies a purchase or refund to the selected item, then saves and updates the footer.</summary>
+        private void Change(Func<ProgressionSaveFile, ShopItemData, bool> change)
         {
             ShopItemData data = currentContainer?.data;
             SaveManager save = SaveManager.Instance;
             if (data == null || save?.progression == null) return;
-            if (!save.progression.RefundShopItem(data)) return;
+            if (!change(save.progression, data)) return;
             save.SaveProgression();
             if (footer != null) footer.Set(currentContainer);
         }
