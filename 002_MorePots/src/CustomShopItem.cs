@@ -71,9 +71,9 @@ internal class CustomShopItem
     internal int CurrentLevel => Math.Clamp(Level.Value, 0, MaxLevel);
     /// <summary>
     /// Out-of-range levels clamp to the first or last price, so a query at MaxLevel returns the
-    /// last price instead of throwing.
+    /// last price instead of throwing; an empty price list prices every level at 0.
     /// </summary>
-    internal int LevelPrice(int level) { int[] p = Prices(); return p[Math.Clamp(level, 0, p.Length - 1)]; }
+    internal int LevelPrice(int level) { int[] p = Prices(); return p.Length == 0 ? 0 : p[Math.Clamp(level, 0, p.Length - 1)]; }
 
     /// <summary>
     /// Levels live in the config, which survives a Max Level change. A saved

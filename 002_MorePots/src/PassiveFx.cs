@@ -100,7 +100,7 @@ namespace MorePots
         {
             try { PlaySound(); }
             catch (Exception e) { Plugin.Log.LogWarning("Passive fx: sound failed: " + e.Message); }
-            if (dust)
+            if (dust && Dust.Value)
                 try { SpawnDust(); }
                 catch (Exception e) { Plugin.Log.LogWarning("Passive fx: dust failed: " + e.Message); }
         }
@@ -405,8 +405,6 @@ namespace MorePots
         /// <summary>Spawns the jump dust cloud at the character's position.</summary>
         private static void SpawnDust()
         {
-            if (!Dust.Value)
-                return;
             var player = Assets.Scripts.Actors.Player.MyPlayer.Instance;
             if (player == null)
                 return;
