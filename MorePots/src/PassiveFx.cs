@@ -200,7 +200,7 @@ namespace MorePots
                 if (source == null) return;
                 // The shrine effects already sit at the character's feet; the others spawn
                 // a unit up. The missing-effect fallback counts as the latter.
-                var boardSide = !missing && shrine != null;
+                var atFeet = !missing && shrine != null;
                 GameObject copy;
                 // Only the real enemy hit effect is stripped. The ElectricPlug fallback used when
                 // it's missing is cloned as is.
@@ -228,7 +228,7 @@ namespace MorePots
                     copy = UnityEngine.Object.Instantiate(source, player.transform);
                 // Local to player.transform, because the copy is parented to the character and so
                 // follows it.
-                copy.transform.localPosition = boardSide ? Vector3.zero : Vector3.up;
+                copy.transform.localPosition = atFeet ? Vector3.zero : Vector3.up;
                 copy.transform.localRotation = Quaternion.identity;
                 // Floored at 0.05 so a zero or negative setting can't collapse or mirror the
                 // effect.

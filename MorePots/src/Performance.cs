@@ -91,10 +91,10 @@ internal static class Performance
         {
             return;
         }
-        int num = EnemyManager.Instance != null ? EnemyManager.Instance.numEnemies : -1;
+        int enemyCount = EnemyManager.Instance != null ? EnemyManager.Instance.numEnemies : -1;
         // 600 frames over 10 s logs as 60 fps. potsAtStart stays at its last value, or 0, when
         // both pot options are off.
-        Plugin.Log.LogInfo($"Perf: {frames / elapsed:F0} fps avg, worst frame {worstFrame * 1000:F0} ms | pots at map start {potsAtStart}, enemies {num}, stage {MyTime.stageTimer:F0}s");
+        Plugin.Log.LogInfo($"Perf: {frames / elapsed:F0} fps avg, worst frame {worstFrame * 1000:F0} ms | pots at map start {potsAtStart}, enemies {enemyCount}, stage {MyTime.stageTimer:F0}s");
         windowStart = now;
         frames = 0;
         worstFrame = 0;

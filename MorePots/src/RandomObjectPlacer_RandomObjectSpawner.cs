@@ -43,17 +43,17 @@ internal static class RandomObjectPlacer_RandomObjectSpawner
             }
         }
 
-        float spawner = MorePots.SpawnMultiplier;
+        float multiplier = MorePots.SpawnMultiplier;
         // At a factor of 1 this returns with MaxAmount still -1, so Postfix leaves the cap alone.
-        if (spawner == 1f) return;
+        if (multiplier == 1f) return;
 
-        Plugin.Log.LogInfo($"Pot spawner: amount={randomObject.GetAmount()} x{amountMultiplier} -> x{amountMultiplier * spawner}");
-        amountMultiplier *= spawner;
+        Plugin.Log.LogInfo($"Pot spawner: amount={randomObject.GetAmount()} x{amountMultiplier} -> x{amountMultiplier * multiplier}");
+        amountMultiplier *= multiplier;
         __state.MaxAmount = randomObject.maxAmount;
         // A cap of 0 or below is left as it is. Otherwise it is rounded up, so a cap of 7 at x1.5
         // becomes 11 (10.5 rounded up).
         if (__state.MaxAmount > 0)
-            randomObject.maxAmount = (int)MathF.Ceiling(__state.MaxAmount * spawner);
+            randomObject.maxAmount = (int)MathF.Ceiling(__state.MaxAmount * multiplier);
     }
 
     static void Postfix(RandomMapObject randomObject, State? __state)

@@ -210,14 +210,14 @@ internal static class ResetProgress
             var liveCfg = saveMgr.config;
             // These references are taken before ResetAll so they can be assigned back afterwards.
             // The log line below reports whether ResetAll swapped the config object.
-            var cfg = liveCfg?.cfGameSettings;
-            var cv = liveCfg?.cfVideoSettings;
-            var ca = liveCfg?.cfAudioSettings;
-            var cc = liveCfg?.cfControlSettings;
-            var cvis = liveCfg?.cfVisualsSettings;
-            var co = liveCfg?.cfOtherSettings;
-            var extra = liveCfg?.otherSettings;
-            bool lang = liveCfg?.hasSelectedLanguage ?? false;
+            var cfGameSettings = liveCfg?.cfGameSettings;
+            var cfVideoSettings = liveCfg?.cfVideoSettings;
+            var cfAudioSettings = liveCfg?.cfAudioSettings;
+            var cfControlSettings = liveCfg?.cfControlSettings;
+            var cfVisualsSettings = liveCfg?.cfVisualsSettings;
+            var cfOtherSettings = liveCfg?.cfOtherSettings;
+            var otherSettings = liveCfg?.otherSettings;
+            bool hasSelectedLanguage = liveCfg?.hasSelectedLanguage ?? false;
 
             saveMgr.ResetAll();
 
@@ -226,16 +226,16 @@ internal static class ResetProgress
             var restoreTo = saveMgr.config;
             // Settings are restored only when the game settings were captured. Otherwise the
             // post-reset config stays as it is.
-            if (restoreTo != null && cfg != null)
+            if (restoreTo != null && cfGameSettings != null)
             {
-                restoreTo.cfGameSettings = cfg;
-                restoreTo.cfVideoSettings = cv;
-                restoreTo.cfAudioSettings = ca;
-                restoreTo.cfControlSettings = cc;
-                restoreTo.cfVisualsSettings = cvis;
-                restoreTo.cfOtherSettings = co;
-                restoreTo.otherSettings = extra;
-                restoreTo.hasSelectedLanguage = lang;
+                restoreTo.cfGameSettings = cfGameSettings;
+                restoreTo.cfVideoSettings = cfVideoSettings;
+                restoreTo.cfAudioSettings = cfAudioSettings;
+                restoreTo.cfControlSettings = cfControlSettings;
+                restoreTo.cfVisualsSettings = cfVisualsSettings;
+                restoreTo.cfOtherSettings = cfOtherSettings;
+                restoreTo.otherSettings = otherSettings;
+                restoreTo.hasSelectedLanguage = hasSelectedLanguage;
                 saveMgr.SaveConfig();
                 Plugin.Log.LogInfo($"Reset: kept your settings (config object {(restoreTo.Pointer == liveCfg!.Pointer ? "reused" : "replaced")}).");
             }

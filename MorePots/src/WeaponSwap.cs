@@ -96,18 +96,18 @@ static class WeaponSwap
         }
 
         // int.MinValue = nothing pressed, >=0 = that weapon, -1 = All.
-        int newSve = int.MinValue;
+        int newSelected = int.MinValue;
 
         // Next wins over Previous, and both win over the number keys.
         bool next = PadFire.AnyPressed(NextButtons.Value) || PadLayout.DRight.pressed;
         bool previous = PadFire.AnyPressed(PreviousButtons.Value) || PadLayout.DLeft.pressed;
         if (next)
         {
-            newSve = Step(selected, +1, choices.Count);
+            newSelected = Step(selected, +1, choices.Count);
         }
         else if (previous)
         {
-            newSve = Step(selected, -1, choices.Count);
+            newSelected = Step(selected, -1, choices.Count);
         }
         else
         {
@@ -121,25 +121,25 @@ static class WeaponSwap
                     Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha1 + i));
                 if (numPad || numRow)
                 {
-                    newSve = i < choices.Count ? i : -1;
+                    newSelected = i < choices.Count ? i : -1;
                     break;
                 }
             }
         }
 
         // With no weapons a press does nothing.
-        if (newSve != int.MinValue && choices.Count > 0)
+        if (newSelected != int.MinValue && choices.Count > 0)
         {
             // Step the animation the way the button moves the selection.
-            int fromSve = selected < 0 ? choices.Count : selected;
-            int toSve = newSve < 0 ? choices.Count : newSve;
+            int fromPos = selected < 0 ? choices.Count : selected;
+            int toPos = newSelected < 0 ? choices.Count : newSelected;
             // Pad presses use the button's direction even across the wrap: Next from All (3) to
             // weapon 0 is +1, not the -3 the difference would give.
             int dir = next ? +1
                     : previous ? -1
-                    : System.Math.Sign(toSve - fromSve);
-            bool changed = newSve != selected;
-            selected = newSve;
+                    : System.Math.Sign(toPos - fromPos);
+            bool changed = newSelected != selected;
+            selected = newSelected;
             // Re-picking the current weapon still shows the popup, but only an actual change plays
             // the sound.
             SwapPopup.Show(choices, selected, dir);
