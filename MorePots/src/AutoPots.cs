@@ -106,7 +106,7 @@ internal static class AutoPots
         nextSummary = now + 10f;
         loggedSent = CoinsSent;
 
-        string bonus = Assets.Scripts.Actors.Player.MyPlayer.Instance?.inventory?.playerStats is PlayerStatsNew stats
+        string bonus = MyPlayer.Instance?.inventory?.playerStats is PlayerStatsNew stats
             ? stats.GetStat(EStat.SILVER_GAIN).ToString("0.##")
             : "?";
         Plugin.Log.LogInfo($"Auto Pots: {CoinsSent} silver coins sent flying to you; {SilverCollected} silver collected this session (all sources); silver bonus x{bonus}.");

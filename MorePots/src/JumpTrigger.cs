@@ -70,7 +70,7 @@ namespace MorePots
                     if (!listed)
                     {
                         listed = true;
-                        var list = new System.Collections.Generic.List<string>();
+                        var list = new List<string>();
                         for (int k = 0; k < axisCount; k++) { list.Add(axes[k]?.name); }
                         Plugin.Log.LogInfo($"Manual fire: controller '{joystick.name}' axes: {string.Join(", ", list)}");
                     }
@@ -96,7 +96,7 @@ namespace MorePots
                         foreach (string name in names)
                         {
                             // There is no break, so every name is checked; any match sets held.
-                            if (!string.Equals(name, (string)axis.name, StringComparison.OrdinalIgnoreCase)) { continue; }
+                            if (!string.Equals(name, axis.name, StringComparison.OrdinalIgnoreCase)) { continue; }
                             held = true;
                         }
                     }

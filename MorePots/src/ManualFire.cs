@@ -326,7 +326,7 @@ internal static class ManualFire
 
         // The always-on weapons an action would fire, and whether auto fire
         // is being held with stamina for another weapon.
-        System.Collections.Generic.List<WeaponBase> always = WeaponSwap.ToFire(WeaponSwap.Choices()).FindAll(IsAlwaysOn);
+        List<WeaponBase> always = WeaponSwap.ToFire(WeaponSwap.Choices()).FindAll(IsAlwaysOn);
         // Same tolerance as FireAction, so the aura only shows waiting when the next weapon could
         // really be paid for.
         bool waiting = held && AutoFire.CurrentLevel > 0 && Stamina + 0.0001f >= CostPerWeapon;

@@ -34,7 +34,7 @@ namespace MorePots
                     var joystick = joysticks[j];
                     if (joystick == null) { continue; }
                     var buttons = joystick.Buttons;
-                    for (int b = 0; b < (int)joystick.buttonCount; b++)
+                    for (int b = 0; b < joystick.buttonCount; b++)
                     {
                         var button = buttons[b];
                         if (button != null && button.value) { names.Add(joystick.name + ": " + button.name); }
@@ -63,7 +63,7 @@ namespace MorePots
                     var joystick = joysticks[j];
                     if (joystick == null) { continue; }
                     var buttons = joystick.Buttons;
-                    for (int b = 0; b < (int)joystick.buttonCount; b++)
+                    for (int b = 0; b < joystick.buttonCount; b++)
                     {
                         var button = buttons[b];
                         // Down now and up on the previous read, so a held button counts only on
@@ -72,7 +72,7 @@ namespace MorePots
 
                         foreach (string name in names)
                         {
-                            if (string.Equals(name, (string)button.name, System.StringComparison.OrdinalIgnoreCase)) { return true; }
+                            if (string.Equals(name, button.name, System.StringComparison.OrdinalIgnoreCase)) { return true; }
                         }
                     }
                 }
@@ -108,7 +108,7 @@ namespace MorePots
                         // The flag is shared with the failure warning below, so whichever happens
                         // first uses it up. Only the first pad reached is ever listed.
                         listed = true;
-                        var list = new System.Collections.Generic.List<string>();
+                        var list = new List<string>();
                         for (int k = 0; k < buttonCount; k++) { list.Add(buttons[k]?.name); }
                         Plugin.Log.LogInfo($"Manual fire: controller '{joystick.name}' buttons: {string.Join(", ", list)}");
                     }
@@ -131,7 +131,7 @@ namespace MorePots
                         {
                             // Returning on the first match ends the loop, so buttons after the
                             // match are not logged on this read.
-                            if (string.Equals(name, (string)button.name, System.StringComparison.OrdinalIgnoreCase)) { return true; }
+                            if (string.Equals(name, button.name, System.StringComparison.OrdinalIgnoreCase)) { return true; }
                         }
                     }
                 }

@@ -20,7 +20,7 @@ public class Plugin : BasePlugin
         Log = base.Log;
         // Bought levels live in their own file so they are kept apart from user settings. The file
         // is written as soon as it is created.
-        ConfigFile progress = new ConfigFile(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, Guid + ".progress.cfg"), true);
+        ConfigFile progress = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, Guid + ".progress.cfg"), true);
 
         // "100,200,300,400,500" gives five levels. Level n costs the n-th price.
         var prices = Config.Bind("General", "Prices", "100,200,300,400,500",

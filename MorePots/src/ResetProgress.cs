@@ -121,7 +121,7 @@ internal static class ResetProgress
         // Replaces the event so a click does not also run the Shop button's handlers carried over
         // by the copy.
         button.onClick = new Button.ButtonClickedEvent();
-        button.onClick.AddListener((UnityEngine.Events.UnityAction)(System.Action)(() => OnClick(go, label)));
+        button.onClick.AddListener((System.Action)(() => OnClick(go, label)));
         Plugin.Log.LogInfo($"Reset: added 'Reset Progress' button to the main menu (under '{parent.name}').");
     }
 

@@ -303,7 +303,7 @@ internal static class SwapPopup
 		text.raycastTarget = false;
 		// A dark outline so the text reads over any background.
 		var black = new Color(0, 0, 0, 0.8f);
-		var outline = go.AddComponent<UnityEngine.UI.Outline>();
+		var outline = go.AddComponent<Outline>();
 		outline.effectColor = black;
 		return text;
 	}

@@ -116,9 +116,9 @@ static class WeaponSwap
             {
                 // This relies on Keypad1..Keypad9 and Alpha1..Alpha9 being consecutive KeyCode
                 // values.
-                bool numPad = Input.GetKeyDown((KeyCode)((int)KeyCode.Keypad1 + i));
+                bool numPad = Input.GetKeyDown(KeyCode.Keypad1 + i);
                 bool numRow = NumberRow.Value &&
-                    Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha1 + i));
+                    Input.GetKeyDown(KeyCode.Alpha1 + i);
                 if (numPad || numRow)
                 {
                     newSelected = i < choices.Count ? i : -1;

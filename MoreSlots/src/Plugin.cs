@@ -39,7 +39,7 @@ public class Plugin : BasePlugin {
 				"Additional weapon slot levels added to the shop's Weapons upgrade."),
 			Config.Bind("Weapons", "PricePerSlot", 125,
 				"Silver cost of each added weapon slot level."));
-		HarmonyLib.Harmony harmony = new Harmony(Guid);
+		Harmony harmony = new Harmony(Guid);
 		harmony.PatchAll();
 		MaxSlotPatches.Apply(harmony);
 		Log.LogInfo($"{Name} {Version} loaded. {SlotShop.Tomes} | {SlotShop.Weapons}");
