@@ -31,7 +31,6 @@ internal static class AuraTint
     /// wrapper objects.
     /// </summary>
     private static readonly Dictionary<nint, Tinted> byWeapon = new();
-    private static readonly Dictionary<nint, bool> wasActive = new();
 
     // Common colour property names; the scan logs every colour property of each renderer's shader.
     private static readonly int[] colorIds = {
@@ -105,7 +104,6 @@ internal static class AuraTint
 
     internal static void Clear()
     {
-        wasActive.Clear();
         foreach (Tinted t in byWeapon.Values)
             if (t.on) Set(t, false); // restore the normal colour
         byWeapon.Clear();

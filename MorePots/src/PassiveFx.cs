@@ -463,11 +463,10 @@ namespace MorePots
             if (source?.clip != null)
                 return (source.clip, source.outputAudioMixerGroup ?? group, Hum.Value.ToString());
             // The chosen one isn't loaded: fall back to the charge shrine's loop.
-            var fallback = shrineLoop;
-            if (fallback?.clip != null)
+            if (shrineLoop?.clip != null)
             {
                 Plugin.Log.LogWarning("Passive fx: " + Hum.Value + " sound isn't loaded; using the charge shrine's.");
-                return (fallback.clip, group, "ShrineCharge fallback");
+                return (shrineLoop.clip, group, "ShrineCharge fallback");
             }
             return (null, null, null);
         }

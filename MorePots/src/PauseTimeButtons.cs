@@ -191,9 +191,8 @@ internal static class PauseTimeButtons
 
         // Each clone goes right after the template. Skip is inserted first, so rewind lands
         // between the template and skip.
-        TextMeshProUGUI skipText = Clone(template, SkipName, () => Shift(1));
+        skipLabel = Clone(template, SkipName, () => Shift(1));
         rewindLabel = Clone(template, RewindName, () => Shift(-1));
-        skipLabel = skipText;
         Plugin.Log.LogInfo($"Pause menu: added time buttons next to '{template.name}'.");
     }
 

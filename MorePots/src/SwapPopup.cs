@@ -302,9 +302,8 @@ internal static class SwapPopup
 		text.color = Color.white;
 		text.raycastTarget = false;
 		// A dark outline so the text reads over any background.
-		var black = new Color(0, 0, 0, 0.8f);
 		var outline = go.AddComponent<Outline>();
-		outline.effectColor = black;
+		outline.effectColor = new Color(0, 0, 0, 0.8f);
 		return text;
 	}
 }

@@ -222,13 +222,12 @@ internal static class MaxSlotPatches {
 
 	private static void CapPostfix(ref int __result) {
 		if (depth == 0) return;
-		int baseCap = __result;
 		int extra = kind switch {
 			Kind.Tomes => SlotShop.Tomes.BoughtExtra(),
 			Kind.Weapons => SlotShop.Weapons.BoughtExtra(),
 			_ => Math.Max(SlotShop.Tomes.BoughtExtra(), SlotShop.Weapons.BoughtExtra()),
 		};
-		__result = baseCap + extra;
+		__result += extra;
 	}
 
 	/// <summary>
