@@ -4,9 +4,6 @@ namespace MorePots;
 
 /// <summary>
 /// Faster Shrines hook: before each shrine update, writes the scaled charge time.
-///
-/// SETTINGS: none — rebalance, not a feature.
-/// Hook: ChargeShrine.Update prefix.
 /// </summary>
 [HarmonyLib.HarmonyPatch(typeof(ChargeShrine), nameof(ChargeShrine.Update))]
 internal static class ChargeShrine_Update
@@ -26,8 +23,6 @@ internal static class ChargeShrine_Update
 /// <summary>
 /// Resets the remembered charge times and the once-per-stage log when a new
 /// stage starts.
-/// SETTINGS: none — state reset only.
-/// Hook: MyTime.OnNewStageStarted postfix.
 /// </summary>
 [HarmonyLib.HarmonyPatch(typeof(Assets.Scripts.Utility.MyTime), nameof(Assets.Scripts.Utility.MyTime.OnNewStageStarted))]
 internal static class MyTime_OnNewStageStarted_FasterShrines

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using HarmonyLib;
 
 namespace MorePots;
-// SETTINGS: none — diagnostic only.
+
 [HarmonyPatch(typeof(DataManager), nameof(DataManager.Load))]
 internal static class DataManager_Load_FoldCheck
 {

@@ -4,7 +4,7 @@ using HarmonyLib;
 using Il2CppInterop.Common;
 
 namespace MorePots;
-// SETTINGS: none — diagnostic only.
+
 internal static partial class FoldCheck
 {
     // Native code address of a generated Il2Cpp method, or zero if unavailable.

@@ -3,7 +3,6 @@ using HarmonyLib;
 
 namespace MorePots;
 
-// SETTINGS: none -- internal cleanup of stale state, not a user setting.
 [HarmonyPatch(typeof(MainMenu), "Start")]
 internal static class MainMenu_Start_RefundOverCap
 {

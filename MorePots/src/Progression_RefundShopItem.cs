@@ -6,7 +6,6 @@ namespace MorePots;
 
 // Custom shop items are refunded one level at a time: their own refund amount is
 // paid out, the level drops by one and progression is saved. Vanilla items pass through.
-// SETTINGS: none -- mod state, not a user setting.
 [HarmonyPatch(typeof(ProgressionSaveFile), nameof(ProgressionSaveFile.RefundShopItem))]
 internal static class Progression_RefundShopItem
 {

@@ -5,7 +5,6 @@ namespace MorePots;
 
 // After the footer is set for a clicked shop container, show the custom item's
 // own title and description.
-// SETTINGS: none -- UI fidelity for shop entries.
 [HarmonyPatch(typeof(ShopFooter), nameof(ShopFooter.Set))]
 internal static class ShopFooter_Set
 {

@@ -10,7 +10,6 @@ namespace MorePots;
 // change and, for a custom item whose level did change, brings silver to the
 // expected result through the game's own AddSilver/RemoveSilver. The game's own
 // Buy()/Refund() still run unchanged.
-// SETTINGS: none -- internal correctness guard, not a user setting.
 [HarmonyPatch(typeof(ShopWindow), nameof(ShopWindow.Refund))]
 internal static class ShopWindow_Refund
 {
