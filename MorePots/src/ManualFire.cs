@@ -3,7 +3,6 @@ using Assets.Scripts.Actors.Player;
 using Assets.Scripts.Inventory__Items__Pickups.Weapons;
 using Assets.Scripts.Utility;
 using BepInEx.Configuration;
-using BepInEx.Core.Logging.Interpolation;
 using HarmonyLib;
 using UnityEngine;
 

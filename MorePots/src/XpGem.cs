@@ -1,4 +1,3 @@
-using BepInEx.Core.Logging.Interpolation;
 using Inventory__Items__Pickups.Pickups;
 using UnityEngine;
 using Color = UnityEngine.Color;
