@@ -485,9 +485,9 @@ namespace MorePots
             foreach (var clip in Resources.FindObjectsOfTypeAll<AudioClip>())
             {
                 if (clip == null) continue;
-                var l = clip.name.ToLowerInvariant();
-                if (l.Contains("portal") || l.Contains("shrine") || l.Contains("charge")
-                    || l.Contains("pylon") || l.Contains("lamp") || l.Contains("loop") || l.Contains("hum") || l.Contains("beam"))
+                var lower = clip.name.ToLowerInvariant();
+                if (lower.Contains("portal") || lower.Contains("shrine") || lower.Contains("charge")
+                    || lower.Contains("pylon") || lower.Contains("lamp") || lower.Contains("loop") || lower.Contains("hum") || lower.Contains("beam"))
                     names.Add(clip.name + " (" + clip.length.ToString("0.#") + "s)");
             }
             Plugin.Log.LogInfo("Passive fx: loaded sounds (portal/shrine/charge/loop...): " + string.Join(", ", names));
