@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using Assets.Scripts.Inventory__Items__Pickups;
 using MorePots;

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Assets.Scripts.Game.MapGeneration;
 using Assets.Scripts.Inventory__Items__Pickups;
 using Assets.Scripts.Inventory__Items__Pickups.GoldAndMoney;
-using Assets.Scripts.UI.InGame.Rewards;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's object model, written for this project. Nothing renders: it keeps
 // GameObjects, their components and the Transform hierarchy, and the values it is given.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
